@@ -46,6 +46,7 @@ public class Plugin : BaseUnityPlugin
         patches?.UnpatchSelf();
         StationChanges.Restore();
         foreach (var repair in Resources.FindObjectsOfTypeAll<RepairIcon>()) DestroyImmediate(repair);
+        foreach (var tabs in Resources.FindObjectsOfTypeAll<Tabs>()) DestroyImmediate(tabs);
         StationIcons.Release();
     }
     /// <summary>
