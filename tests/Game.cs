@@ -15,7 +15,9 @@ static class Game {
   internal static Host Start(params string[] lines) => StartWith(null, lines);
   /// <summary>With a config file written before the start, as an edited one is read at the next start.</summary>
   internal static Host StartWith(string config, params string[] lines) {
-    var folder = Path.Combine(Path.GetTempPath(), "craftingtabs-" + Guid.NewGuid().ToString("N"));
+    var folder = Path.Combine(Path.GetTempPath(), "craftingtabs-tests");
+    Directory.SetCurrentDirectory(Path.GetTempPath());
+    if (Directory.Exists(folder)) Directory.Delete(folder, true);
     Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
     if (config != null) File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "telledex.PerfectCraftTable.cfg"), config);
     Directory.SetCurrentDirectory(folder);

@@ -210,6 +210,7 @@ public class CatalogTests {
     game.Run("click PerfectCraftTableDebug", "click Category3");
     Assert.Equal(new[] { "ArrowBronze", "Catapult_ammo", "ArrowWood" }, Icons(game.Run("tree Items")));
     game.Run("type CatalogFilter bronze");
+    Assert.True(Chat.instance.HasFocus());
     Assert.Equal(new[] { "ArrowBronze" }, Icons(game.Run("tree Items")));
     Assert.Contains("\"100/100\"", game.Run("tree Items"));
     Assert.Contains("\"Added Bronze arrow x100\"", game.Run("click CatalogItem", "tree Panel"));
@@ -220,6 +221,7 @@ public class CatalogTests {
     Assert.Contains("\"No item matches\"", game.Run("type CatalogFilter zzz", "tree Panel"));
     game.Run("key Escape");
     Assert.StartsWith("? no visible object", game.Run("tree PerfectCraftTableCatalog"));
+    Assert.False(Chat.instance.HasFocus());
   }
 
   [Fact]
