@@ -36,7 +36,6 @@ public sealed class ManualLogSource {
   public ManualLogSource(string sourceName) => source = sourceName;
   void Log(string level, object data) => Console.WriteLine("[" + level.PadRight(7) + ":" + source + "] " + data);
   public void LogInfo(object data) => Log("Info", data);
-  public void LogWarning(object data) => Log("Warning", data);
   public void LogError(object data) => Log("Error", data);
 }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 public class ItemDrop : MonoBehaviour {
   public ItemData m_itemData = new ItemData();
   public class ItemData {
-    public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
+    public enum ItemType { Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
     public SharedData m_shared = new SharedData();
     public int m_stack = 1, m_variant;
     public float m_durability;
@@ -30,8 +30,8 @@ public class ItemDrop : MonoBehaviour {
   }
 }
 
-public class Skills { public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, WoodCutting, Crossbows } }
-public class HitData { public struct DamageTypes { public float m_damage, m_blunt, m_slash, m_pierce; } }
+public class Skills { public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, ElementalMagic, BloodMagic, Unarmed, Pickaxes, Crossbows } }
+public class HitData { public struct DamageTypes { public float m_damage; } }
 public class StatusEffect : ScriptableObject { }
 public class PieceTable : MonoBehaviour { }
 public struct Vector2i { public int x, y; public Vector2i(int x, int y) { this.x = x; this.y = y; } }

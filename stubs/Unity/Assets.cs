@@ -69,15 +69,13 @@ public sealed class Sprite : Object {
   public Texture2D texture { get; private set; }
   public Rect rect { get; private set; }
   public Rect textureRect => rect;
-  public Vector2 pivot { get; private set; }
-  public float pixelsPerUnit { get; private set; }
   public Vector4 border { get; private set; }
   public bool packed => false;
   public SpritePackingRotation packingRotation => SpritePackingRotation.None;
   public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight);
   public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) {
     if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height) throw new ArgumentException("Sprite rect lies outside the texture");
-    return new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+    return new Sprite { texture = texture, rect = rect };
   }
 }
 

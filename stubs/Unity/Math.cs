@@ -25,7 +25,6 @@ public struct Vector3 {
   public float x, y, z;
   public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
   public Vector3(float x, float y) : this(x, y, 0f) { }
-  public static Vector3 zero => new Vector3(0f, 0f, 0f);
   public static Vector3 one => new Vector3(1f, 1f, 1f);
   public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
   public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -60,7 +59,6 @@ public struct Color {
   public float r, g, b, a;
   public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
   public static Color white => new Color(1f, 1f, 1f, 1f);
-  public static Color black => new Color(0f, 0f, 0f, 1f);
   public static Color clear => new Color(0f, 0f, 0f, 0f);
   public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
   public static bool operator !=(Color x, Color y) => !(x == y);
@@ -84,8 +82,6 @@ public struct Rect {
   public float yMin => y;
   public float xMax => x + width;
   public float yMax => y + height;
-  public Vector2 min => new Vector2(x, y);
-  public Vector2 max => new Vector2(xMax, yMax);
   public Vector2 size => new Vector2(width, height);
   public Vector2 center => new Vector2(x + width / 2f, y + height / 2f);
 }
@@ -94,7 +90,6 @@ public struct Bounds {
   public Vector3 center, size;
   public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
   public Vector3 min => center - size * .5f;
-  public Vector3 max => center + size * .5f;
 }
 
 public static class Mathf {

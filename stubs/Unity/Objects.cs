@@ -70,7 +70,6 @@ public sealed class GameObject : Object {
   [NonSerialized] internal readonly List<Component> components = new List<Component>();
   [NonSerialized] Transform root;
   bool active = true;
-  public GameObject() : this("New Game Object") { }
   public GameObject(string name) : this(name, new Type[0]) { }
   public GameObject(string name, params Type[] types) {
     this.name = name;
@@ -240,7 +239,6 @@ public static class Input {
 public static class Debug {
   public static void Log(object message) => Console.WriteLine(message);
   public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-  public static void LogError(object message) => Console.WriteLine("Error: " + message);
   public static void LogException(Exception exception) => Console.WriteLine("Exception: " + exception);
 }
 }

@@ -5,7 +5,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro {
-public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 4097, Center = 514, MidlineLeft = 4097 | 8192, Right = 4100 }
+public enum TextAlignmentOptions { TopLeft = 257, Left = 4097, Center = 514, MidlineLeft = 4097 | 8192, Right = 4100 }
 public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
 public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
 public class TMP_FontAsset : ScriptableObject { }
@@ -38,7 +38,7 @@ public class TextMeshProUGUI : TMP_Text { }
 
 public class TMP_InputField : Selectable, ISelectHandler, IDeselectHandler {
   public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
-  public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+  public enum ContentType { Standard }
   public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
   public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
   public class SelectionEvent : UnityEngine.Events.UnityEvent<string> { }

@@ -80,15 +80,15 @@ public class Image : MaskableGraphic {
   public float pixelsPerUnitMultiplier = 1f;
 }
 
-public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor; }
-public struct SpriteState { public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite; }
+public struct ColorBlock { public Color normalColor, highlightedColor, selectedColor; }
+public struct SpriteState { public Sprite disabledSprite; }
 public struct Navigation { public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 } public Mode mode; }
 
 public class Selectable : UIBehaviour {
   public enum Transition { None, ColorTint, SpriteSwap, Animation }
   public bool interactable = true;
   public Transition transition = Transition.ColorTint;
-  public ColorBlock colors = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.white };
+  public ColorBlock colors = new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, selectedColor = Color.white };
   public SpriteState spriteState;
   public Navigation navigation = new Navigation { mode = Navigation.Mode.Automatic };
   public Graphic targetGraphic;
