@@ -41,7 +41,7 @@ public class EventSystem : UIBehaviour {
   void OnEnable() { if (!instance) instance = this; }
   /// <summary>Deselects the old object and selects the new one, each of its handlers told.</summary>
   public void SetSelectedGameObject(GameObject target) {
-    if (alreadySelecting) throw new InvalidOperationException("Attempting to select while already selecting an object.");
+    if (alreadySelecting) { Debug.LogWarning("Attempting to select " + target + " while already selecting an object."); return; }
     if (target == currentSelectedGameObject) return;
     alreadySelecting = true;
     try {
