@@ -88,19 +88,10 @@ public sealed class GameObject : Object {
     if (activeInHierarchy) c.Wake();
     return c;
   }
-  public T GetComponent<T>() => components.OfType<T>().FirstOrDefault(c => (c as Object));
+  public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
   public T[] GetComponents<T>() => components.OfType<T>().Where(c => (c as Object)).ToArray();
   public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-  public T[] GetComponentsInChildren<T>(bool includeInactive = false) {
-    var found = new List<T>();
-    void Walk(GameObject go) {
-      if (!includeInactive && !go.activeInHierarchy) return;
-      found.AddRange(go.components.OfType<T>().Where(c => (c as Object)));
-      foreach (var child in go.root.children.ToArray()) Walk(child.gameObject);
-    }
-    Walk(this);
-    return found.ToArray();
-  }
+  public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Subtree().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.GetComponents<T>()).ToArray();
   public T GetComponentInParent<T>() { for (var t = root; t; t = t.parent) { var c = t.gameObject.GetComponent<T>(); if (c is object) return c; } return default; }
   public void SetActive(bool value) { if (active != value) Change(this, () => active = value); }
 
