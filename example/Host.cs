@@ -112,7 +112,7 @@ public sealed class Host : IDisposable {
       case "close": InventoryGui.instance.Hide(); break;
       case "frame": for (int i = 1; i < (words.Length > 1 ? int.Parse(words[1]) : 1); i++) Engine.Frame(); break;
       case "click": Click(Visible(words[1]), words.Length > 2 && words[2] == "right"); break;
-      case "hover": Input.mousePosition = words[1] == "none" ? new Vector3(-1f, -1f, 0f) : Centre(Visible(words[1])); break;
+      case "hover": Input.mousePosition = words[1] == "none" ? new Vector3(-1f, -1f, 0f) : words.Length > 2 ? new Vector3(float.Parse(words[1], CultureInfo.InvariantCulture), float.Parse(words[2], CultureInfo.InvariantCulture), 0f) : Centre(Visible(words[1])); break;
       case "type":
         var field = Visible(words[1]).GetComponent<TMP_InputField>() ?? throw new ArgumentException(words[1] + " is no input field");
         EventSystem.current.SetSelectedGameObject(null);
