@@ -274,7 +274,7 @@ namespace CraftingTabs
             overlay = NativeSkin.Rect("PerfectCraftTableCatalog", parent, 0f, 0f, 0f, 0f);
             // The overlay stretches over its whole parent. SetAsLastSibling in Open then draws it
             // above the inventory.
-            overlay.anchorMax = Vector2.one; overlay.offsetMin = overlay.offsetMax = Vector2.zero;
+            overlay.anchorMin = Vector2.zero; overlay.anchorMax = Vector2.one; overlay.offsetMin = overlay.offsetMax = Vector2.zero;
             panel = NativeSkin.Rect("Panel", overlay, 0f, 0f, 718f, 390f);
             panel.anchorMin = panel.anchorMax = panel.pivot = new Vector2(0f, 1f);
             panel.anchoredPosition = Vector2.zero;

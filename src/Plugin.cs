@@ -430,6 +430,7 @@ public class Plugin : BaseUnityPlugin
                     if (index == 0) HouseIcon(iconParent, iconSize);
                     else SpriteIcon(iconParent, StationIcons.Get(index == 4 ? 9 : 3 + index), iconSize, "CauldronCategoryIcon");
                 }
+                else if (index == 0) HouseIcon(iconParent, iconSize);
                 else CustomCategoryIcon(iconParent, index, iconSize);
                 // Each icon helper appends its image as the last child, which is how the new icon
                 // is found here.

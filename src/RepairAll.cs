@@ -63,6 +63,8 @@ namespace CraftingTabs {
     private Image image;
     private Sprite original;
     private Color color;
+    private UITooltip tip;
+    private string tipText;
     /// <summary>
     /// Replaces the hammer image on the repair button with station icon 0, and sets the tooltip.
     /// </summary>
@@ -79,11 +81,13 @@ namespace CraftingTabs {
         image.color = button.interactable ? Color.white : new Color(0, 0, 0, .62f);
       }
       UITooltip tooltip = button.GetComponent<UITooltip>();
+      if (tooltip && !tip) { tip = tooltip; tipText = tooltip.m_text; }
       if (tooltip) Loc.Tip(tooltip, "repair_all", "Repair All");
     }
     private void OnDestroy() {
-      // Puts back the sprite and colour captured on the first Apply.
+      // Puts back the sprite, colour and tooltip captured on the first Apply.
       if (image) { image.sprite = original; image.color = color; }
+      if (tip) { DestroyImmediate(tip.GetComponent<LocalizedTip>()); tip.m_text = tipText; }
     }
   }
   /// Uses the current game's own button sound, so an update cannot leave this addon without its audio atlas.

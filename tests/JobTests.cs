@@ -26,6 +26,7 @@ public class TabTests {
   public void GroupTabsFilterTheListPerPlacedStation() {
     using var game = Start("use piece_workbench");
     Assert.Equal(new[] { "All", "Weapons", "Equipment", "Tools", "Ammo", "Misc" }, Tooltips(game.Run("tree CraftingCategoryTabs")));
+    Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<UnityEngine.UI.Shadow>(), shadow => shadow.transform.parent.name == "Category_0");
     Assert.Equal(584f, At(game.Run("tree RepairButton")).y);
     game.Run("click Category_1");
     Assert.Equal(Lines("Club", "Wood shield", "Flint knife (can't craft)", "Crude bow (can't craft)"), game.Run("list"));
@@ -208,6 +209,7 @@ public class CatalogTests {
     game.Run("debug on");
     Assert.Contains("tooltip=\"Item catalog (debugmode)\"", game.Run("tree PerfectCraftTableDebug"));
     game.Run("click PerfectCraftTableDebug", "click Category3");
+    Assert.StartsWith("PerfectCraftTableCatalog at 0,0 size 1920x1080", game.Run("tree PerfectCraftTableCatalog"));
     Assert.Equal(new[] { "ArrowBronze", "Catapult_ammo", "ArrowWood" }, Icons(game.Run("tree Items")));
     game.Run("type CatalogFilter bronze");
     Assert.True(Chat.instance.HasFocus());
@@ -278,6 +280,8 @@ public class UnloadTests {
     Assert.Contains("Image sprite=repair2 at", crafting);
     Assert.DoesNotContain("PerfectCraft", crafting);
     Assert.DoesNotContain("Category", crafting);
+    game.Run("language Abenaki");
+    Assert.Contains("tooltip=\"$inventory_repairbutton\"", game.Run("tree RepairButton"));
     Assert.False(Chat.instance.HasFocus());
   }
 }

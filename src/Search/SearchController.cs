@@ -138,6 +138,8 @@ public sealed class SearchController : MonoBehaviour {
     // Focus is released later in LateUpdate, not inside the input field's own event.
     input.onEndEdit.AddListener(_ => RequestFinishEditing());
     input.onSubmit.AddListener(_ => RequestFinishEditing());
+    // A rebuilt field's placeholder starts empty, so the language is read afresh to fill it.
+    language = null;
     UpdateLanguage();
     PositionField();
     root.SetActive(true);
