@@ -16,8 +16,6 @@ namespace CraftingTabs {
     /// </summary>
     private static readonly Dictionary<Recipe, CraftingStation> moved = new Dictionary<Recipe, CraftingStation>();
 
-    // === SECTION: recipe-station ===
-
     [HarmonyPatch(typeof(Player), "GetAvailableRecipes")]
     private class Recipes { private static void Prefix() { MoveRecipes(); } }
     /// <summary>
@@ -58,7 +56,6 @@ namespace CraftingTabs {
       moved.Clear();
     }
 
-    // === SECTION: weapons-front ===
     [HarmonyPatch(typeof(InventoryGui), "UpdateRecipeList")]
     private class DisplayOrder {
       private static void Postfix(InventoryGui __instance) { SortDisplayed(__instance); }
