@@ -28,19 +28,19 @@ namespace CraftingTabs {
     private class DatabaseCopy { private static void Postfix() { MoveRecipes(); } }
     internal static void MoveRecipes() {
       ObjectDB db = ObjectDB.instance; if (!db) return;
-      CraftingStation weapons = null, artisan = null;
+      CraftingStation cauldron = null, artisan = null;
       foreach (Recipe r in db.m_recipes) {
         if (!r || !r.m_craftingStation) continue;
         CraftingStation s = r.m_craftingStation;
         // If several stations match, the last one seen in the recipe list is used.
-        if (Categories.StationMode(s.name) == 1) weapons = s;
+        if (Categories.StationMode(s.name) == 1) cauldron = s;
         if (s.name.ToLowerInvariant().Contains("artisanstation")) artisan = s;
       }
       foreach (Recipe r in db.m_recipes) {
         if (!r || !r.m_item) continue;
         CraftingStation target = null;
         string result = r.m_item.name;
-        if (result == "OatMilk" && weapons) target = weapons;
+        if (result == "OatMilk" && cauldron) target = cauldron;
         if (artisan) {
           if (result == "BombSiege" || result == "Catapult_ammo")
             if (r.m_craftingStation && r.m_craftingStation.name.ToLowerInvariant().Contains("workbench")) target = artisan;
