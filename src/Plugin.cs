@@ -91,8 +91,8 @@ public class Plugin : BaseUnityPlugin
             // Any Health/Eitr/Stamina yield gives a food category.
             if (shared.m_food > 0 || shared.m_foodStamina > 0 || shared.m_foodEitr > 0)
                 return Categories.Food(shared.m_food, shared.m_foodStamina, shared.m_foodEitr);
-            if (!Cooked.TryGetValue(shared.m_name, out var raw) || raw == item) break;
-            item = raw;
+            if (!Cooked.TryGetValue(shared.m_name, out var product) || product == item) break;
+            item = product;
         }
         return -1;
     }
@@ -189,7 +189,7 @@ public class Plugin : BaseUnityPlugin
         /// </summary>
         internal bool MatchesSelected(Recipe recipe)
         {
-            if (mode == 1)
+            if (FoodMode)
             {
                 var category = Plugin.FoodCategory(recipe);
                 return category >= 0 && Selection.Contains(category + 1);
@@ -265,7 +265,7 @@ public class Plugin : BaseUnityPlugin
                 mode = current;
                 Selection.Reset();
                 if (stationKey != null && stationSelections.TryGetValue(stationKey, out var savedMask))
-                    Selection.Restore(savedMask, mode == 4 ? 1 : mode == 2 ? 4 : mode == 1 ? 5 : 6);
+                    Selection.Restore(savedMask, mode == 4 ? 1 : mode == 2 ? 4 : FoodMode ? 5 : 6);
             }
             // Tabs are built once per mode and station, and only after ObjectDB exists.
             if (mode < 0 || root || !ObjectDB.instance) return;
@@ -285,19 +285,19 @@ public class Plugin : BaseUnityPlugin
             var panel = Plugin.Field<Transform>(owner, "m_repairPanel");
             var source = repair.gameObject;
             var sourceRect = (RectTransform)source.transform;
-            var hudCorners = new Vector3[4];
-            sourceRect.GetWorldCorners(hudCorners);
+            var repairCorners = new Vector3[4];
+            sourceRect.GetWorldCorners(repairCorners);
             // The repair button is measured in the tab parent's space. Tabs copy its width and
             // height and are spaced 16 units apart. For example, a repair button 60 units tall
             // with 6 tabs gives a root (60 + 16) × 6 = 456 units tall. Its top-right corner sits
             // 16 units below the button's bottom-right corner.
-            var hudLocalBottomLeft = root.parent.InverseTransformPoint(hudCorners[0]);
-            var hudLocalTopRight = root.parent.InverseTransformPoint(hudCorners[2]);
-            float width = hudLocalTopRight.x - hudLocalBottomLeft.x;
-            float distance = hudLocalTopRight.y - hudLocalBottomLeft.y;
-            root.sizeDelta = new Vector2(width, (distance + 16f) * categoryCount);
-            root.position = root.parent.TransformPoint(new Vector3(hudLocalTopRight.x,
-                hudLocalBottomLeft.y - 16f, hudLocalBottomLeft.z));
+            var repairBottomLeft = root.parent.InverseTransformPoint(repairCorners[0]);
+            var repairTopRight = root.parent.InverseTransformPoint(repairCorners[2]);
+            float width = repairTopRight.x - repairBottomLeft.x;
+            float height = repairTopRight.y - repairBottomLeft.y;
+            root.sizeDelta = new Vector2(width, (height + 16f) * categoryCount);
+            root.position = root.parent.TransformPoint(new Vector3(repairTopRight.x,
+                repairBottomLeft.y - 16f, repairBottomLeft.z));
 
             for (var index = 0; index < categoryCount; index++)
             {
@@ -312,8 +312,8 @@ public class Plugin : BaseUnityPlugin
                 rect.pivot = new Vector2(0f, 1f);
                 rect.localScale = Vector3.one;
                 rect.localRotation = Quaternion.identity;
-                rect.anchoredPosition = new Vector2(0f, -index * (distance + 16f));
-                rect.sizeDelta = new Vector2(width, distance);
+                rect.anchoredPosition = new Vector2(0f, -index * (height + 16f));
+                rect.sizeDelta = new Vector2(width, height);
 
                 var button = clone.GetComponentInChildren<Button>(true);
                 var repairBacking = CopyRepairBacking(panel, repair.transform, rect);
@@ -388,7 +388,7 @@ public class Plugin : BaseUnityPlugin
                     if (transform != clone.transform && (transformName.Contains("selection") || transformName.Contains("selected") || transformName.Contains("glow")))
                         transform.gameObject.SetActive(false);
                 }
-                Image foundationIcon = null;
+                Image copiedIcon = null;
                 foreach (var graphic in clone.GetComponentsInChildren<Image>(true))
                 {
                     graphic.overrideSprite = null;
@@ -400,10 +400,10 @@ public class Plugin : BaseUnityPlugin
                               !graphicName.Contains("bkg") && !graphicName.Contains("background") && !graphicName.Contains("border")))
                     {
                         graphic.enabled = false;
-                        foundationIcon = graphic;
+                        copiedIcon = graphic;
                     }
                 }
-                if (foundationIcon) foundationIcon.enabled = false;
+                if (copiedIcon) copiedIcon.enabled = false;
                 // frames, normalFrames, selectedFrames, buttons, categoryIcons, iconShadows,
                 // inactiveIconColors and slidingTabs are parallel lists. Paint reads them all by
                 // the same index, so each tab must add exactly one entry to each list, nulls
