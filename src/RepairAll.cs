@@ -8,10 +8,10 @@ namespace CraftingTabs {
     /// <summary>
     /// These game methods are private, so they are looked up once and invoked through reflection.
     /// </summary>
-    private static readonly MethodInfo Have = AccessTools.Method(typeof(InventoryGui), "HaveRepairableItems");
-    private static readonly MethodInfo One = AccessTools.Method(typeof(InventoryGui), "RepairOneItem");
-    private static readonly MethodInfo Update = AccessTools.Method(typeof(InventoryGui), "UpdateRepair");
-    private static readonly MethodInfo Craft = AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel");
+    private static readonly MethodInfo HaveRepairableItems = AccessTools.Method(typeof(InventoryGui), "HaveRepairableItems");
+    private static readonly MethodInfo RepairOneItem = AccessTools.Method(typeof(InventoryGui), "RepairOneItem");
+    private static readonly MethodInfo UpdateRepair = AccessTools.Method(typeof(InventoryGui), "UpdateRepair");
+    private static readonly MethodInfo UpdateCraftingPanel = AccessTools.Method(typeof(InventoryGui), "UpdateCraftingPanel");
 
     [HarmonyPatch(typeof(InventoryGui), "OnRepairPressed")]
     private class Click {
@@ -23,18 +23,18 @@ namespace CraftingTabs {
         // The number of items caps the loop. It also stops when nothing repairable is left or a
         // repair does not reduce the worn count, so it cannot spin forever.
         for (int attempts = inventory.GetAllItems().Count, i = 0; i < attempts; i++) {
-          if (!(bool)Have.Invoke(__instance, null)) break;
+          if (!(bool)HaveRepairableItems.Invoke(__instance, null)) break;
           worn.Clear();
           inventory.GetWornItems(worn);
           int wornCount = worn.Count;
-          One.Invoke(__instance, null);
+          RepairOneItem.Invoke(__instance, null);
           worn.Clear();
           inventory.GetWornItems(worn);
           if (worn.Count >= wornCount) break;
         }
         // The repair and crafting panels are refreshed once, after all repairs are done.
-        Update.Invoke(__instance, null);
-        Craft.Invoke(__instance, new object[] { false });
+        UpdateRepair.Invoke(__instance, null);
+        UpdateCraftingPanel.Invoke(__instance, new object[] { false });
       }
     }
     [HarmonyPatch(typeof(InventoryGui), "UpdateRepair")]
@@ -92,10 +92,10 @@ namespace CraftingTabs {
   }
   /// Uses the current game's own button sound, so an update cannot leave this addon without its audio atlas.
   public sealed class TabClickSound : MonoBehaviour {
-    private AudioSource wheelSound;
-    private AudioClip wheelSoundClip;
-    private void PrepareWheelSound() {
-      if (wheelSoundClip) return;
+    private AudioSource clickSource;
+    private AudioClip clickClip;
+    private void PrepareClickSound() {
+      if (clickClip) return;
       ButtonSfx[] candidates = Resources.FindObjectsOfTypeAll<ButtonSfx>();
       ButtonSfx source = null;
       int priority = -1;
@@ -118,26 +118,26 @@ namespace CraftingTabs {
       foreach (ZSFX effect in prefab.GetComponentsInChildren<ZSFX>(true)) {
         if (effect.m_audioClips == null) continue;
         foreach (AudioClip candidate in effect.m_audioClips)
-          if (candidate) { wheelSoundClip = candidate; volume *= (effect.m_minVol + effect.m_maxVol) * .5f; break; }
-        if (wheelSoundClip) break;
+          if (candidate) { clickClip = candidate; volume *= (effect.m_minVol + effect.m_maxVol) * .5f; break; }
+        if (clickClip) break;
       }
-      if (!wheelSoundClip && sourceAudio) wheelSoundClip = sourceAudio.clip;
-      if (!wheelSoundClip) { Debug.LogWarning("Wheel sound: native button clip missing"); return; }
-      wheelSound = gameObject.AddComponent<AudioSource>();
+      if (!clickClip && sourceAudio) clickClip = sourceAudio.clip;
+      if (!clickClip) { Debug.LogWarning("Wheel sound: native button clip missing"); return; }
+      clickSource = gameObject.AddComponent<AudioSource>();
       // Spatial blend 0 plays the click as a flat 2D sound, with no distance or position effect.
-      wheelSound.playOnAwake = false; wheelSound.loop = false; wheelSound.spatialBlend = 0;
-      wheelSound.dopplerLevel = 0; wheelSound.reverbZoneMix = 0; wheelSound.pitch = .94f;
-      wheelSound.volume = Mathf.Clamp01(volume) * .30f;
-      if (sourceAudio && sourceAudio.outputAudioMixerGroup) wheelSound.outputAudioMixerGroup = sourceAudio.outputAudioMixerGroup;
-      else if (AudioMan.instance) wheelSound.outputAudioMixerGroup = AudioMan.instance.m_guiMixer;
-      Debug.Log("Wheel UI sound: " + prefab.name + " / " + wheelSoundClip.name + "; volume=30% of native");
+      clickSource.playOnAwake = false; clickSource.loop = false; clickSource.spatialBlend = 0;
+      clickSource.dopplerLevel = 0; clickSource.reverbZoneMix = 0; clickSource.pitch = .94f;
+      clickSource.volume = Mathf.Clamp01(volume) * .30f;
+      if (sourceAudio && sourceAudio.outputAudioMixerGroup) clickSource.outputAudioMixerGroup = sourceAudio.outputAudioMixerGroup;
+      else if (AudioMan.instance) clickSource.outputAudioMixerGroup = AudioMan.instance.m_guiMixer;
+      Debug.Log("Wheel UI sound: " + prefab.name + " / " + clickClip.name + "; volume=30% of native");
     }
     internal void Play() {
       // Setup is tried again on each click until a clip is found, in case the game loads its
       // button prefabs later.
-      if (!wheelSoundClip || !wheelSound) PrepareWheelSound();
-      if (wheelSound && wheelSoundClip) wheelSound.PlayOneShot(wheelSoundClip);
+      if (!clickClip || !clickSource) PrepareClickSound();
+      if (clickSource && clickClip) clickSource.PlayOneShot(clickClip);
     }
-    private void OnDestroy() { if (wheelSound) Destroy(wheelSound); }
+    private void OnDestroy() { if (clickSource) Destroy(clickSource); }
   }
 }
