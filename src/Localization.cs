@@ -29,7 +29,7 @@ internal static class Loc
         string value = TranslationData.Get(language, key);
         if (language == "Abenaki" && Localization.instance != null)
         {
-            string english = key switch
+            string token = key switch
             {
                 "close" => "$menu_close",
                 "health" => "$se_health",
@@ -41,12 +41,12 @@ internal static class Loc
                 "misc" => "$hud_misc",
                 _ => null!
             };
-            if (english != null)
+            if (token != null)
             {
-                string official = Localization.instance.Localize(english);
+                string official = Localization.instance.Localize(token);
                 // Localize returns the token unchanged when the game has no translation for it, so
                 // the value from TranslationData stays in that case.
-                if (official != english)
+                if (official != token)
                 {
                     value = official;
                 }
