@@ -291,16 +291,16 @@ namespace CraftingTabs
             }
 
             Loc.Set(NativeSkin.Text(panel, font, "", 215f, 10f, 350f, 36f, 24f), "catalog");
-            RectTransform record = NativeSkin.Rect("CatalogFilter", panel, 18f, 12f, 190f, 32f);
-            Image recordImage = NativeSkin.Image(record, fieldSprite, Color.white);
-            RectTransform viewport = NativeSkin.Rect("TextViewport", record, 10f, 2f, 170f, 28f);
+            RectTransform filterRect = NativeSkin.Rect("CatalogFilter", panel, 18f, 12f, 190f, 32f);
+            Image filterImage = NativeSkin.Image(filterRect, fieldSprite, Color.white);
+            RectTransform viewport = NativeSkin.Rect("TextViewport", filterRect, 10f, 2f, 170f, 28f);
             viewport.gameObject.AddComponent<RectMask2D>();
             TMP_Text text = NativeSkin.Text(viewport, font, "", 0f, 0f, 170f, 28f, 18f);
             text.alignment = TextAlignmentOptions.Left;
             TMP_Text placeholder = NativeSkin.Text(viewport, font, "", 0f, 0f, 170f, 28f, 18f);
             placeholder.alignment = TextAlignmentOptions.Left;
-            filter = record.gameObject.AddComponent<TMP_InputField>();
-            filter.targetGraphic = recordImage;
+            filter = filterRect.gameObject.AddComponent<TMP_InputField>();
+            filter.targetGraphic = filterImage;
             filter.textViewport = viewport;
             filter.textComponent = text;
             filter.placeholder = placeholder;
@@ -339,8 +339,8 @@ namespace CraftingTabs
             scroll.verticalScrollbar = bar;
             // BottomToTop matches ScrollRect's vertical position, where 1 is the top.
             bar.direction = Scrollbar.Direction.BottomToTop;
-            Transform anyGrid = Plugin.Field<TMP_Text>(gui, "m_armor").transform.parent.parent;
-            InventoryGrid sample = anyGrid.GetComponentInChildren<InventoryGrid>(true);
+            Transform playerPanel = Plugin.Field<TMP_Text>(gui, "m_armor").transform.parent.parent;
+            InventoryGrid sample = playerPanel.GetComponentInChildren<InventoryGrid>(true);
             for (int i = 0; i < 40; i++)
             {
                 Cell cell = new Cell();
@@ -372,15 +372,14 @@ namespace CraftingTabs
                 cell.Count.gameObject.SetActive(true);
                 cell.Count.enabled = true;
                 cell.Tip = copy.m_tooltip;
-                CatalogCell latch = cell.Root.gameObject.AddComponent<CatalogCell>();
-                Cell captured = cell;
+                CatalogCell clickHandler = cell.Root.gameObject.AddComponent<CatalogCell>();
                 // Reads the cell's entry at click time, so a recycled cell gives the item it
                 // currently shows, and gives nothing (null entry) while hidden.
-                latch.Click = which => Give(captured.Entry, which);
+                clickHandler.Click = which => Give(cell.Entry, which);
                 cells.Add(cell);
             }
 
-            Sprite tool = NativeSkin.Find("button");
+            Sprite buttonSprite = NativeSkin.Find("button");
             for (int i = 0; i < Labels.Length; i++)
             {
                 // A local copy is taken because the loop variable is shared across iterations, so
@@ -390,7 +389,7 @@ namespace CraftingTabs
                 // filtering.
                 RectTransform tabRect = NativeSkin.Rect("Category" + i, panel, 594f, 12f + i * 33f, 
                     120f, 31f);
-                Image image = NativeSkin.Image(tabRect, tool, Color.white);
+                Image image = NativeSkin.Image(tabRect, buttonSprite, Color.white);
                 tabs.Add(image);
                 Button button = tabRect.gameObject.AddComponent<Button>();
                 button.targetGraphic = image;
@@ -407,7 +406,7 @@ namespace CraftingTabs
             hint = NativeSkin.Text(panel, font, "", 15f, 342f, 560f, 22f, 15f);
             Loc.Set(hint, "controls");
             RectTransform back = NativeSkin.Rect("Close", panel, 445f, 364f, 130f, 24f);
-            Image backImage = NativeSkin.Image(back, tool, Color.white);
+            Image backImage = NativeSkin.Image(back, buttonSprite, Color.white);
             Button backButton = back.gameObject.AddComponent<Button>();
             backButton.targetGraphic = backImage;
             backButton.onClick.AddListener(Close);
@@ -497,9 +496,9 @@ namespace CraftingTabs
             content.anchoredPosition = Vector2.zero;
             scroll.verticalNormalizedPosition = 1f;
             firstRow = -1;
-            Sprite toolSprite = NativeSkin.Find("button"), activeSprite = NativeSkin.Find("button_pressed");
+            Sprite buttonSprite = NativeSkin.Find("button"), activeSprite = NativeSkin.Find("button_pressed");
             for (int i = 0; i < tabs.Count; i++)
-                tabs[i].sprite = i == selectedCategory && activeSprite ? activeSprite : toolSprite;
+                tabs[i].sprite = i == selectedCategory && activeSprite ? activeSprite : buttonSprite;
             Loc.Set(hint, filtered.Count == 0 ? "empty" : "controls");
             rebuilding = false;
             RefreshCells();
